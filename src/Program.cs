@@ -10,7 +10,8 @@ namespace ElvoTec {
 			try {
 				Options o = Options.Parse(args);
 				// Uninstall.exe from the uninstall entry, and an update, find an install made with /dir=.
-				if (!o.DirGiven && Engine.RegisteredDir() != "") o.Dir = Common.NormalizeDir(Engine.RegisteredDir());
+				string registered = o.DirGiven ? "" : Engine.RegisteredDir();
+				if (registered != "") o.Dir = Common.NormalizeDir(registered);
 				if (!quiet) Application.EnableVisualStyles();
 				if (o.Uninstall) {
 					if (Engine.StageUninstall(o, args)) return 0;
