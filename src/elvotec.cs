@@ -73,13 +73,12 @@ namespace ElvoTec {
 							// path and command line whether a process belongs to this folder.
 							if (!Common.IsInstalledProcess(p["ExecutablePath"] as string, p["CommandLine"] as string, dir)) continue;
 							try {
-								Process old = Process.GetProcessById(id);
-								try {
+								using (Process old = Process.GetProcessById(id)) {
 									old.Kill();
 									// The wait is capped at ten seconds. A process that has not
 									// exited by then still counts as closed.
 									old.WaitForExit(10000);
-								} finally { if (old != null) old.Dispose(); }
+								}
 								closed++;
 								Log("closed the running Ixlemex (process " + id + ")");
 							} catch (Exception e) {
@@ -167,11 +166,8 @@ namespace ElvoTec {
 					// rather than being skipped.
 					if (target == null) throw new InvalidDataException("The setup holds a file with an unsafe name: " + entry.FullName);
 					Directory.CreateDirectory(Path.GetDirectoryName(target));
-					// The delegate below runs later inside Retry, so it captures this copy of the
-					// entry.
-					ZipArchiveEntry e = entry;
 					Retry(delegate {
-						using (Stream from = e.Open())
+						using (Stream from = entry.Open())
 						using (FileStream to = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None)) from.CopyTo(to);
 					});
 					try { File.SetLastWriteTime(target, entry.LastWriteTime.DateTime); } catch { }
