@@ -63,10 +63,10 @@ namespace ElvoTec {
 			int mine = Process.GetCurrentProcess().Id;
 			int closed = 0;
 			try {
-				using (ManagementObjectSearcher list = new ManagementObjectSearcher(
+				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
 					"SELECT ProcessId, ExecutablePath, CommandLine FROM Win32_Process WHERE Name = 'powershell.exe' OR Name = 'Ixlemex.exe'")) {
-					using (ManagementObjectCollection all = list.Get()) {
-						foreach (ManagementObject p in all) {
+					using (ManagementObjectCollection processes = searcher.Get()) {
+						foreach (ManagementObject p in processes) {
 							int id = Convert.ToInt32(p["ProcessId"]);
 							if (id == mine) continue;
 							// powershell.exe is listed as well; IsInstalledProcess decides from
@@ -158,7 +158,7 @@ namespace ElvoTec {
 				}
 				// Math.Max keeps the divisor at least 1, so an archive with no files cannot divide
 				// by zero.
-				int done = 0, every = Math.Max(1, wanted.Count);
+				int done = 0, total = Math.Max(1, wanted.Count);
 				foreach (ZipArchiveEntry entry in archive.Entries) {
 					if (entry.FullName.EndsWith("/")) continue;
 					string target = Common.SafeTarget(dir, entry.FullName);
@@ -175,7 +175,7 @@ namespace ElvoTec {
 					installed.Add(entry.FullName.Replace('/', '\\'));
 					// Copying spans 5 to 95 percent and is reported every fourth file and at the
 					// last one. Example: done = 10 of 40 gives 5 + 900 / 40 = 27.
-					if (++done % 4 == 0 || done == every) progress(5 + (int)(90L * done / every), "Copying files…");
+					if (++done % 4 == 0 || done == total) progress(5 + (int)(90L * done / total), "Copying files…");
 				}
 			}
 			// Runs after the old files are gone, so folders that held only dropped files are
@@ -238,9 +238,9 @@ namespace ElvoTec {
 					catch (Exception e) { Log("Uninstall.exe stays: " + e.Message); }
 				}
 				// Ridge\data is not in the manifest, so it is deleted as a whole.
-				string kitData = Path.Combine(dir, "Ridge\\data");
-				if (Directory.Exists(kitData)) {
-					try { Retry(delegate { Directory.Delete(kitData, true); }); }
+				string ridgeData = Path.Combine(dir, "Ridge\\data");
+				if (Directory.Exists(ridgeData)) {
+					try { Retry(delegate { Directory.Delete(ridgeData, true); }); }
 					catch (Exception e) { Log("Ridge\\data stays: " + e.Message); }
 				}
 				RemoveEmptyDirs(dir, true);
@@ -400,14 +400,14 @@ namespace ElvoTec {
 			File.Copy(SelfPath, copy, true);
 			// The program folder is passed explicitly, so the copy in %TEMP% uninstalls the same
 			// folder even if that differs from the default.
-			StringBuilder args2 = new StringBuilder("/uninstall /staged \"/dir=" + o.Dir + "\"");
+			StringBuilder copyArgs = new StringBuilder("/uninstall /staged \"/dir=" + o.Dir + "\"");
 			foreach (string arg in args) {
 				string key = arg.TrimStart('/', '-').ToLowerInvariant();
 				// Flags already set above are dropped, and quotes are removed so that no argument
 				// can break out of its own quoting.
-				if (key != "uninstall" && key != "staged" && !key.StartsWith("dir=")) args2.Append(" \"").Append(arg.Replace("\"", "")).Append('"');
+				if (key != "uninstall" && key != "staged" && !key.StartsWith("dir=")) copyArgs.Append(" \"").Append(arg.Replace("\"", "")).Append('"');
 			}
-			ProcessStartInfo run = new ProcessStartInfo(copy, args2.ToString());
+			ProcessStartInfo run = new ProcessStartInfo(copy, copyArgs.ToString());
 			run.UseShellExecute = false;
 			run.WorkingDirectory = Path.GetTempPath();
 			using (Process.Start(run)) { }
